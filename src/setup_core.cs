@@ -405,6 +405,12 @@ internal static class Program
             return;
         }
 
+        RunWindow(target, shell);
+    }
+
+    // Kept out of Main so that the silent mode runs where WPF cannot be loaded (Mono).
+    static void RunWindow(string target, bool shell)
+    {
         Application app = new Application();
         app.Run(new SetupWindow(target, shell));
     }
