@@ -61,9 +61,9 @@ internal static class Installer
     public static void CloseRunning(string target)
     {
         string full = "";
-        // If the path cannot be resolved, full stays empty and only the name and pattern checks
-        // below are used.
-        try { full = Path.GetFullPath(target).TrimEnd('\\').ToLowerInvariant(); } catch { }
+        // If the path cannot be resolved, or is a drive or share root that every process on it
+        // would match, full stays empty and only the name and pattern checks below are used.
+        try { full = Path.GetFullPath(target).TrimEnd('\\').ToLowerInvariant(); if (full == Path.GetPathRoot(full)) full = ""; } catch { }
         string wv = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Squid", "webview").ToLowerInvariant();
 
         // Always stop known host names first.
@@ -101,9 +101,10 @@ internal static class Installer
                             string exe = (mo["ExecutablePath"] as string ?? "").ToLowerInvariant();
                             string cmd = (mo["CommandLine"] as string ?? "").ToLowerInvariant();
                             // An empty full path would match every process, so target matching
-                            // only applies when the path was resolved.
+                            // only applies when the path was resolved. The trailing separator keeps
+                            // sibling folders that start with the same name from matching.
                             bool matchTarget = !string.IsNullOrEmpty(full) &&
-                                (exe.StartsWith(full) || cmd.Contains(full));
+                                (exe.StartsWith(full + "\\") || cmd.Contains(full + "\\"));
                             // Matches installs in the default per-user folder, processes using the
                             // WebView2 data folder, and a node server script tied to the app, even
                             // when the target is somewhere else.
